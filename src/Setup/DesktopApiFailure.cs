@@ -1,0 +1,38 @@
+using PhoenixGuardian.App.Models;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Security.Authentication;
+
+namespace PhoenixGuardian.Setup
+{
+    internal enum DesktopRuntimeProblem
+    {
+        Connection,
+        Download,
+        Verification,
+        Install,
+        Restart
+    }
+
+    internal enum InstallAssetProblem
+    {
+        Download,
+        Verification,
+        Storage
+    }
+
+    /// <summary>
+    /// Members carry no explicit values, so inserting or reordering one renumbers those after it.
+    /// An uninitialised stage reads as ReuseExistingFile, the first member.
+    /// </summary>
+    internal enum InstallAssetStage
+    {
+        ReuseExistingFile,
+        ResponseHeaders,
+        ReadResponse,
+        CreateStagingFile,
+        WriteStagingFile,
+        VerifyStagingFile,
+        RestoreFile
+    }
+}
