@@ -16,7 +16,7 @@ public static class BuildConfig
         Add(primary);
         // Latin and Arabic semicolons and commas are all accepted as separators.
         foreach (string s in (alts ?? string.Empty).Split(new[] { ';', ',', '،', '؛' },
-                                                          StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                                                          StringSplitOptions.RemoveEmptyEntries))
             Add(s);
         return list;
         void Add(string s)

@@ -5,15 +5,6 @@ using System.Security.Authentication;
 
 namespace PhoenixGuardian.Setup
 {
-    internal enum DesktopRuntimeProblem
-    {
-        Connection,
-        Download,
-        Verification,
-        Install,
-        Restart
-    }
-
     internal enum InstallAssetProblem
     {
         Download,
@@ -33,6 +24,12 @@ namespace PhoenixGuardian.Setup
         CreateStagingFile,
         WriteStagingFile,
         VerifyStagingFile,
-        RestoreFile
+        RestoreFile,
+        Request,
+        DownloadFile,
+        DownloadRead,
+        DownloadWrite,
+        DownloadFlush,
+        DownloadVerify
     }
 }

@@ -12,7 +12,7 @@ using System.Windows.Forms;
 namespace PhoenixGuardian.Setup;
 
 /// <summary>Install assets mapped into a package. Labels come only from the embedded Persian/English catalog, never from the map itself.</summary>
-internal sealed record InstallAssetPayload(AssetFile[] Files)
+internal sealed record InstallAssetPayload(InstallAssetPayload.AssetFile[] Files)
 {
     internal const string ArchiveName = ".install-assets.json";
     internal const string LegacyArchiveName = ".ffmpeg.json";

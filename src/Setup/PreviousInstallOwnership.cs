@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using PhoenixGuardian.App.Services;
-using PhoenixGuardian.App.Services.InstallSecurity;
+using static PhoenixGuardian.App.Services.InstallSecurity;
 
 namespace PhoenixGuardian.Setup;
 

@@ -10,7 +10,7 @@ using System.Text.Json;
 using Microsoft.Win32;
 using PhoenixGuardian.App;
 using PhoenixGuardian.App.Services;
-using PhoenixGuardian.App.Services.InstallSecurity;
+using static PhoenixGuardian.App.Services.InstallSecurity;
 
 namespace PhoenixGuardian.Setup;
 

@@ -315,8 +315,10 @@ internal sealed partial class SetupWindow : WinForms.Form
         base.Dispose(disposing);
     }
 
+#if !MONO
     protected override void OnDpiChangedAfterParent(EventArgs e) { base.OnDpiChangedAfterParent(e); ApplyScale(); }
     protected override void OnDpiChanged(WinForms.DpiChangedEventArgs e) { base.OnDpiChanged(e); ApplyScale(); }
+#endif
 
     /// <summary>
     /// Sizes are given in design pixels and converted to points. Example: 14 px becomes 10.5 pt.

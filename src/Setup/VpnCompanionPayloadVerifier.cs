@@ -30,7 +30,7 @@ internal static class VpnCompanionPayloadVerifier
         ["native_exe"] = "PhoenixGuardian.VpnNativeHost.exe",
         ["native_dll"] = "PhoenixGuardian.VpnNative.dll"
     };
-    internal static IReadOnlySet<string> ApprovedEntries(ZipArchive payload)
+    internal static ISet<string> ApprovedEntries(ZipArchive payload)
     {
         if (!Digest(ReviewedMsixSha256)) return new HashSet<string>(StringComparer.Ordinal);
         if (!payload.Entries.Any(e => e.FullName.StartsWith("PingPlatform/", StringComparison.OrdinalIgnoreCase)))

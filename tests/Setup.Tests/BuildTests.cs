@@ -1,0 +1,13 @@
+using PhoenixGuardian.Setup;
+
+namespace PhoenixGuardian.Setup.Tests;
+
+public class OwnerMaintenanceTests
+{
+    [Fact]
+    public void MaintenanceFlagIsRefusedAsInvalid()
+    {
+        Assert.Equal(OwnerMaintenancePolicy.Mode.Invalid, OwnerMaintenancePolicy.Parse(["--PING-owner-maintenance=1"], "Setup"));
+        Assert.Equal(OwnerMaintenancePolicy.Mode.Ordinary, OwnerMaintenancePolicy.Parse(["--lang", "en"], "Setup"));
+    }
+}
