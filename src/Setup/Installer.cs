@@ -11,6 +11,8 @@ internal static class Installer
     /// <summary>One progress report: a status line, a download fraction and the overall fraction, each optional.</summary>
     internal sealed record InstallProgress(string Status, double? DownloadFraction = null, double? Overall = null, bool ShowDownloadProgress = false);
 
+    /// <summary>The product this Setup installs: payload.zip, compressed as PayloadCompression.Unpack reads it.</summary>
+    internal const string PayloadResource = "PhoenixGuardian.Setup.payload";
     private const string AppExe = "PhoenixGuardian.exe";
     private const string HelperExe = @"NetworkHelper\PhoenixGuardian.NetworkHelper.exe";
     private static readonly InstallationIdentity Identity = InstallationIdentity.Current;
@@ -96,6 +98,33 @@ internal static class Installer
     internal static void Uninstall(Action<string> log, Action<InstallProgress>? progress) => throw new NotImplementedException();
 
     internal static void RestartWindowsNow() => throw new NotImplementedException();
+
+    /// <summary>Unpacks the product that this Setup executable carries.</summary>
+    internal static MemoryStream ReadPayload()
+    {
+        using var carried = typeof(Installer).Assembly.GetManifestResourceStream(PayloadResource)
+            ?? throw new InvalidDataException("This Setup carries no product payload.");
+        var zip = new MemoryStream();
+        PayloadCompression.Unpack(carried, zip);
+        zip.Position = 0;
+        return zip;
+    }
+
+    /// <summary>
+    /// Refuses a payload of another edition, store or release than this Setup's before anything is
+    /// written: regional editions through PayloadIdentityVerifier, store and legacy builds through
+    /// StorePayloadIdentityVerifier.
+    /// </summary>
+    internal static void VerifyPayload(Stream zip)
+    {
+        var release = ReleaseIdentity.Current;
+        var version = typeof(Installer).Assembly.GetName().Version!;
+        if (release.StoreId.Length == 0 && release.Edition is "iran" or "global")
+            PayloadIdentityVerifier.Verify(zip, release.Edition, version);
+        else
+            StorePayloadIdentityVerifier.Verify(zip, release.StoreId.Length != 0 ? "pcmod" : "", version);
+        zip.Position = 0;
+    }
 
     private static string ShortcutPath(Environment.SpecialFolder folder) =>
         Path.Combine(Environment.GetFolderPath(folder), Identity.DisplayName + ".lnk");
