@@ -29,6 +29,12 @@ internal static class SetupRelaunch
     internal static bool Needed(string? current, IEnumerable<string?> targets) =>
         current is not null && targets.Any(target => !string.IsNullOrWhiteSpace(target) && IsWithin(target!, current));
 
+    /// <summary>The files that make up the Setup at <paramref name="current"/>: the executable, its .config and the assemblies beside it.</summary>
+    internal static IEnumerable<string> SetupFiles(string current) =>
+        Directory.EnumerateFiles(Path.GetDirectoryName(current)!).Where(f => f == current ||
+            Path.GetExtension(f).Equals(".dll", StringComparison.OrdinalIgnoreCase) ||
+            Path.GetFileName(f).Equals(Path.GetFileName(current) + ".config", StringComparison.OrdinalIgnoreCase));
+
     /// <summary>
     /// Copies the running Setup (its executable and the assemblies beside it) to a new folder
     /// outside <paramref name="targets"/> and starts the copy with the same arguments. The copy
@@ -40,10 +46,7 @@ internal static class SetupRelaunch
         if (Needed(folder, targets))
             throw new InvalidOperationException("The relaunch folder lies inside an install target.");
         Directory.CreateDirectory(folder);
-        var source = Path.GetDirectoryName(current)!;
-        foreach (var file in Directory.EnumerateFiles(source).Where(f => f == current ||
-                     Path.GetExtension(f).Equals(".dll", StringComparison.OrdinalIgnoreCase) ||
-                     Path.GetFileName(f).Equals(Path.GetFileName(current) + ".config", StringComparison.OrdinalIgnoreCase)))
+        foreach (var file in SetupFiles(current))
             File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
         var copy = new ProcessStartInfo(Path.Combine(folder, Path.GetFileName(current))) { UseShellExecute = false, WorkingDirectory = folder };
         foreach (var arg in args) copy.ArgumentList.Add(arg);
