@@ -25,6 +25,36 @@ internal static class MonoCompat
     [DllImport("user32.dll")]
     private static extern bool SetProcessDpiAwarenessContext(IntPtr context);
 
+    /// <summary>
+    /// Mono keeps ProcessStartInfo.ArgumentList but starts a process from Arguments alone: this
+    /// moves the list into Arguments, each item quoted as Windows splits a command line, and starts it.
+    /// </summary>
+    internal static Process? StartProcess(ProcessStartInfo info)
+    {
+        if (info.ArgumentList.Count > 0)
+        {
+            info.Arguments = string.Join(" ", info.ArgumentList.Select(Quote));
+            info.ArgumentList.Clear();
+        }
+        return Process.Start(info);
+    }
+
+    private static string Quote(string argument)
+    {
+        if (argument.Length > 0 && argument.IndexOfAny([' ', '\t', '"']) < 0) return argument;
+        var quoted = new System.Text.StringBuilder("\"");
+        for (var i = 0; i < argument.Length; i++)
+        {
+            var slashes = 0;
+            while (i < argument.Length && argument[i] == '\\') { slashes++; i++; }
+            // Backslashes are literal except before a quote, where they are doubled.
+            if (i == argument.Length) { quoted.Append('\\', slashes * 2); break; }
+            if (argument[i] == '"') quoted.Append('\\', slashes * 2 + 1).Append('"');
+            else quoted.Append('\\', slashes).Append(argument[i]);
+        }
+        return quoted.Append('"').ToString();
+    }
+
     extension(Environment)
     {
         public static long TickCount64 => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);

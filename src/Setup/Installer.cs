@@ -200,7 +200,7 @@ internal static class Installer
         var app = Path.Combine(_installDir ?? DefaultDir, AppExe);
         try
         {
-            using var started = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"))
+            using var started = MonoCompat.StartProcess(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe"))
             {
                 UseShellExecute = false,
                 ArgumentList = { app },
@@ -436,7 +436,7 @@ internal static class Installer
     private static (int Code, string Output) RunSc(ProcessStartInfo info)
     {
         info.RedirectStandardOutput = true;
-        using var sc = Process.Start(info) ?? throw new InvalidOperationException("sc.exe did not start.");
+        using var sc = MonoCompat.StartProcess(info) ?? throw new InvalidOperationException("sc.exe did not start.");
         var output = sc.StandardOutput.ReadToEnd();
         sc.WaitForExit();
         return (sc.ExitCode, output);

@@ -52,7 +52,7 @@ internal static class SetupRelaunch
         foreach (var arg in args) copy.ArgumentList.Add(arg);
         copy.Environment["PG_SETUP_ATTEMPT_ID"] = attemptId ?? new SetupTelemetry(true).AttemptId;
         copy.Environment["PG_SETUP_CLIENT_DAY_ID"] = clientDayId ?? SetupTelemetry.CurrentClientDayId;
-        using var started = Process.Start(copy) ?? throw new InvalidOperationException("The relaunched Setup did not start.");
+        using var started = MonoCompat.StartProcess(copy) ?? throw new InvalidOperationException("The relaunched Setup did not start.");
         LogService.Info("Setup: relaunched from " + folder + " (pid " + started.Id + ")");
     }
 }

@@ -1,5 +1,8 @@
 using PhoenixGuardian.Setup;
 
+// The tests share process-wide state (the interface language, the telemetry queue, the Setup mutex).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PhoenixGuardian.Setup.Tests;
 
 public class OwnerMaintenanceTests

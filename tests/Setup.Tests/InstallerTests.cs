@@ -1,0 +1,73 @@
+using System.Diagnostics;
+using PhoenixGuardian.App.Services;
+
+namespace PhoenixGuardian.Setup.Tests;
+
+public class InstallerTests
+{
+    private static string NewFolder(params string[] files)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "pg-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        foreach (var file in files) File.WriteAllText(Path.Combine(dir, file), "x");
+        return dir;
+    }
+
+    [Fact]
+    public void InstallOnARejectedFolderReportsTheRejectionAndWritesNothing()
+    {
+        var target = Path.Combine(Path.GetTempPath(), "pg-" + Guid.NewGuid().ToString("N"), "PhoenixGuardian");
+        var lines = new List<string>();
+        Installer.SetInstallDir(target);
+        var error = Assert.Throws<InvalidOperationException>(() => Installer.Install(lines.Add, null, true, false));
+        Assert.Equal(InstallSecurity.PathFailure.UnsupportedStorage, Assert.IsType<InstallSecurity.PathProtectionException>(error.InnerException).Failure);
+        Assert.Single(lines);
+        Assert.False(Directory.Exists(Path.GetDirectoryName(target)));
+    }
+
+    [Theory]
+    [InlineData(true, "same", null, true)]
+    [InlineData(true, null, "helper", true)]
+    [InlineData(false, null, null, false)]
+    [InlineData(true, "other", null, false)]
+    [InlineData(true, "same", "other", false)]
+    public void UninstallAcceptsOnlyTheFolderItsRegistrationPointsAt(bool hasApp, string? location, string? service, bool accepted)
+    {
+        var dir = hasApp ? NewFolder("PhoenixGuardian.exe", "uninstall.exe") : NewFolder("uninstall.exe");
+        var other = NewFolder("PhoenixGuardian.exe");
+        string? Resolve(string? which, Func<string, string> shape) => which is null ? null : shape(which == "same" || which == "helper" ? dir : other);
+        var registered = Resolve(location, d => d);
+        var image = Resolve(service, d => ServiceRegistration.ImagePath(Path.Combine(d, @"NetworkHelper\PhoenixGuardian.NetworkHelper.exe")));
+        Assert.Equal(accepted ? dir : null, Installer.UninstallTarget(Path.Combine(dir, "uninstall.exe"), registered, image));
+    }
+
+    [Fact]
+    public void SilentUninstallWithNoInstallationExitsWithOne()
+    {
+        using var setup = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe") + " --uninstall --silent") { UseShellExecute = false })!;
+        Assert.True(setup.WaitForExit(60000));
+        Assert.Equal(1, setup.ExitCode);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void KeepUserDataDecidesWhetherTheDataFolderGoes(bool keep)
+    {
+        var local = NewFolder();
+        var data = Path.Combine(local, "PhoenixGuardian", "profiles");
+        Directory.CreateDirectory(data);
+        Installer.KeepUserData = keep;
+        try { Installer.RemoveUserData(local); }
+        finally { Installer.KeepUserData = true; }
+        Assert.Equal(keep, Directory.Exists(data));
+    }
+
+    [Theory]
+    [InlineData("/srv/pg", "/srv/pg/inner")]
+    [InlineData("/srv/pg/inner", "/srv/pg")]
+    [InlineData(null, "/")]
+    [InlineData(null, "relative/pg")]
+    public void TargetsOverlappingThePreviousInstallOrNotAbsoluteAreRefused(string? prior, string target) =>
+        Assert.Throws<InvalidOperationException>(() => Installer.CheckPreviousInstallTarget(prior, target));
+}
