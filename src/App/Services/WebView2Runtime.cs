@@ -608,7 +608,7 @@ public static class WebView2Runtime
     [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
     private static extern uint WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid actionId, ref WINTRUST_DATA data);
 
-    private static uint WinVerifyTrustFile(string filePath)
+    internal static uint WinVerifyTrustFile(string filePath)
     {
         var fileInfo = new WINTRUST_FILE_INFO
         {
