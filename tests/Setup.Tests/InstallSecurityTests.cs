@@ -9,14 +9,7 @@ public class InstallSecurityTests
 {
     private static readonly string Hash = string.Concat(Enumerable.Repeat("0123456789abcdef", 4));
 
-    // Assert.Throws and Record.Exception cannot be bound here: their Task overloads need a facade the project does not reference.
-    private static Exception? Thrown(Action action)
-    {
-        try { action(); return null; }
-        catch (Exception error) { return error; }
-    }
-
-    private static PathFailure Refusal(Action action) => Assert.IsType<PathProtectionException>(Thrown(action)).Failure;
+    private static PathFailure Refusal(Action action) => Assert.IsType<PathProtectionException>(Record.Exception(action)).Failure;
 
     [Theory]
     [InlineData("PhoenixGuardian.exe", true)]
@@ -50,7 +43,7 @@ public class InstallSecurityTests
         Assert.Equal(PathFailure.UnsupportedStorage, Refusal(() => ProtectedReadLease.PrepareInstallParents(path)));
         Assert.False(InstalledReleaseIntegrity.SupportsInstallTarget(path, out var failure));
         Assert.Equal(PathFailure.UnsupportedStorage, failure!.Failure);
-        var rejected = Assert.IsType<InvalidOperationException>(Thrown(() => InstallTargetValidation.Check(path)));
+        var rejected = Assert.IsType<InvalidOperationException>(Record.Exception(() => InstallTargetValidation.Check(path)));
         Assert.Equal(PathFailure.UnsupportedStorage, Assert.IsType<PathProtectionException>(rejected.InnerException).Failure);
         Assert.False(PreviousInstallOwnership.IsVerified(path));
     }

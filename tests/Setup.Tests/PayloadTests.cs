@@ -43,14 +43,6 @@ public class PayloadTests
         return read(archive);
     }
 
-    /// <summary>Assert.Throws would need the System.Threading.Tasks facade for its Func&lt;Task&gt; overload.</summary>
-    private static void Refused(Action check)
-    {
-        try { check(); }
-        catch (InvalidDataException) { return; }
-        Assert.Fail("The payload was accepted.");
-    }
-
     /// <summary>The assembly with its GuardianEdition attribute value "iran" changed to "irak".</summary>
     private static byte[] OtherEdition(byte[] assembly)
     {
@@ -76,11 +68,11 @@ public class PayloadTests
     {
         var files = Carried();
         PayloadIdentityVerifier.Verify(Zip(files), "iran", SetupVersion);
-        Refused(() => PayloadIdentityVerifier.Verify(Zip(files), "global", SetupVersion, requireTrust: false));
-        Refused(() => PayloadIdentityVerifier.Verify(Zip(files), "iran", new Version(2, 5, 0, 0)));
+        Assert.Throws<InvalidDataException>(() => PayloadIdentityVerifier.Verify(Zip(files), "global", SetupVersion, requireTrust: false));
+        Assert.Throws<InvalidDataException>(() => PayloadIdentityVerifier.Verify(Zip(files), "iran", new Version(2, 5, 0, 0)));
         foreach (var tampered in new[] { With(files, App, files[Helper]), With(files, App, OtherEdition(files[App])),
                      With(files, Helper, OtherEdition(files[Helper])) })
-            Refused(() => PayloadIdentityVerifier.Verify(Zip(tampered), "iran", SetupVersion));
+            Assert.Throws<InvalidDataException>(() => PayloadIdentityVerifier.Verify(Zip(tampered), "iran", SetupVersion));
     }
 
     [Fact]
@@ -92,8 +84,8 @@ public class PayloadTests
         string[] paths = { "tools/ffmpeg/ffmpeg.exe", "tools/ffmpeg/ffmpeg-capture.exe" };
         var mapped = With(files, InstallAssetPayload.ArchiveName, Utf8($"{{\"Files\":[{string.Join(",", paths.Select(Asset))}]}}"));
         Assert.Equal(paths, Read(InstallAssetPayload.Read, mapped)!.Files.Select(f => f.Path));
-        Refused(() => Read(InstallAssetPayload.Read, With(mapped, paths[1], new byte[10])));
-        Refused(() => Read(InstallAssetPayload.Read,
+        Assert.Throws<InvalidDataException>(() => Read(InstallAssetPayload.Read, With(mapped, paths[1], new byte[10])));
+        Assert.Throws<InvalidDataException>(() => Read(InstallAssetPayload.Read,
             With(files, InstallAssetPayload.ArchiveName, Utf8($"{{\"Files\":[{Asset(paths[0])}]}}"))));
     }
 
@@ -106,8 +98,8 @@ public class PayloadTests
         Assert.Null(Read(DesktopRuntimePayload.Read, Carried()));
         var map = Read(DesktopRuntimePayload.Read, Map("8.0.11", "hostfxr.dll", "host"))!;
         Assert.Equal(("8.0.11", "hostfxr.dll"), (map.Version, map.Files.Single().Target));
-        Refused(() => Read(DesktopRuntimePayload.Read, Map("9.0.0", "hostfxr.dll", "host")));
-        Refused(() => Read(DesktopRuntimePayload.Read, Map("8.0.11", "coreclr.dll", "host")));
-        Refused(() => Read(DesktopRuntimePayload.Read, Map("8.0.11", App, "core")));
+        Assert.Throws<InvalidDataException>(() => Read(DesktopRuntimePayload.Read, Map("9.0.0", "hostfxr.dll", "host")));
+        Assert.Throws<InvalidDataException>(() => Read(DesktopRuntimePayload.Read, Map("8.0.11", "coreclr.dll", "host")));
+        Assert.Throws<InvalidDataException>(() => Read(DesktopRuntimePayload.Read, Map("8.0.11", App, "core")));
     }
 }
