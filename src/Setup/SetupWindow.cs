@@ -397,11 +397,6 @@ internal sealed partial class SetupWindow : WinForms.Form
     private void Txt(Graphics g, string text, Font f, Rectangle designRect, Color c, TextFormatFlags flags, bool translate = true)
     {
         if (translate) text = Tx(text);
-        if (!_mirrorOn)
-        {
-            WinForms.TextRenderer.DrawText(g, text, DevFont(f), Dev(designRect), c, EnFlags(flags));
-            return;
-        }
         var state = g.Save();
         g.ResetTransform();
         // The transform is reset here because TextRenderer draws in device pixels. The rectangle
