@@ -397,7 +397,7 @@ internal static class InstallAssetTransfer
         Action<double> progress,
         CancellationToken cancellation)
     {
-        var stage = InstallAssetStage.DownloadFile;
+        var stage = InstallAssetStage.Request;
         try
         {
         using var request = new HttpRequestMessage(HttpMethod.Get, url);

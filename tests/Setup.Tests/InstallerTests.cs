@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using PhoenixGuardian.App.Services;
 
 namespace PhoenixGuardian.Setup.Tests;
@@ -61,6 +65,29 @@ public class InstallerTests
         try { Installer.RemoveUserData(local); }
         finally { Installer.KeepUserData = true; }
         Assert.Equal(keep, Directory.Exists(data));
+    }
+
+    [Fact]
+    public async Task RuntimeDownloadDropsAPartialTheServerCannotResume()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var part = Path.Combine(NewFolder("runtime.exe.part"), "runtime.exe.part");
+        var server = Task.Run(() =>
+        {
+            using var client = listener.AcceptTcpClient();
+            var stream = client.GetStream();
+            var request = new StringBuilder();
+            while (!request.ToString().Contains("\r\n\r\n")) request.Append((char)stream.ReadByte());
+            var answer = Encoding.ASCII.GetBytes("HTTP/1.1 416 Range Not Satisfiable\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+            stream.Write(answer, 0, answer.Length);
+            return request.ToString();
+        });
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/runtime.exe";
+        await Assert.ThrowsAsync<HttpRequestException>(() => WebView2Runtime.DownloadAsync(url, part[..^5], null, CancellationToken.None));
+        listener.Stop();
+        Assert.Contains("Range: bytes=1-", await server);
+        Assert.False(File.Exists(part));
     }
 
     [Theory]

@@ -65,7 +65,9 @@ public static class ServerRouteService
         new(StringComparer.OrdinalIgnoreCase);
     // Host keys are kept in their ASCII (IDN) form.
     private static readonly IdnMapping Idn = new();
-    private static bool _loaded;
+    // Guards route.txt: the first-use load and every save, so they never interleave.
+    private static readonly object RouteFileGate = new();
+    private static volatile bool _loaded;
 
     /// <summary>
     /// Re-resolve the Windows/PAC proxy WITHOUT flushing the route table:
@@ -115,16 +117,20 @@ public static class ServerRouteService
     // does not re-probe (and possibly stall on) every route at every startup.
     private static void EnsureLoaded()
     {
-        // The flag is set before reading, so a missing or unreadable file is not retried later in
-        // the process.
+        // The flag is set once the saved routes are in the table, and a caller arriving meanwhile
+        // waits for them; a missing or unreadable file is not retried later in the process.
         if (_loaded) return;
-        _loaded = true;
-        foreach (var (unit, route) in LoadSaved())
+        lock (RouteFileGate)
         {
-            // Saved routes only seed the table, and a later search result overwrites them.
-            Routes[unit] = route;
-            LogService.Info(
-                $"Route: starting on the saved route '{Describe(route)}' for {unit}");
+            if (_loaded) return;
+            foreach (var (unit, route) in LoadSaved())
+            {
+                // Saved routes only seed the table, and a later search result overwrites them.
+                Routes[unit] = route;
+                LogService.Info(
+                    $"Route: starting on the saved route '{Describe(route)}' for {unit}");
+            }
+            _loaded = true;
         }
     }
 
@@ -588,6 +594,9 @@ public static class ServerRouteService
 
     private static void SaveAll()
     {
+        // One writer at a time; each takes its snapshot under the gate, so the last write holds
+        // every route set before it.
+        lock (RouteFileGate)
         try
         {
             var folder = Path.GetDirectoryName(RouteFile);

@@ -458,6 +458,13 @@ public static class WebView2Runtime
             // Resume refused: restart from zero.
             if (!resp.IsSuccessStatusCode)
             {
+                // 416: the partial already reaches the end (or past it) and can never be resumed,
+                // so it is dropped and the next try downloads from zero.
+                if (resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+                {
+                    TryDelete(part);
+                }
+
                 throw new HttpRequestException($"HTTP {(int)resp.StatusCode}");
             }
 
@@ -786,7 +793,7 @@ public static class WebView2Runtime
         {
             await DownloadAsync(runtimeUrl, dest, ctx.Download, ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -818,7 +825,7 @@ public static class WebView2Runtime
             {
                 await DownloadAsync(runtimeUrl, dest, ctx.Download, ct).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }

@@ -422,7 +422,8 @@ namespace PhoenixGuardian.App.Forms.Theme
                 if (resource.IndexOf(hint, StringComparison.OrdinalIgnoreCase) < 0) continue;
                 if (!(resource.EndsWith(".png", StringComparison.OrdinalIgnoreCase)
                       || resource.EndsWith(".ico", StringComparison.OrdinalIgnoreCase))) continue;
-                using var stream = asm.GetManifestResourceStream(resource);
+                // The stream stays open: the image reads from it for as long as it lives.
+                var stream = asm.GetManifestResourceStream(resource);
                 if (stream is null) continue;
                 return Image.FromStream(stream);
             }
@@ -432,8 +433,8 @@ namespace PhoenixGuardian.App.Forms.Theme
                 // resources take precedence over it.
                 var path = Path.Combine(dir, "assets", hint + ".png");
                 if (!File.Exists(path)) continue;
-                using var fs = File.OpenRead(path);
-                return Image.FromStream(fs);
+                // Read whole into memory, which backs the image for its lifetime with no file kept open.
+                return Image.FromStream(new MemoryStream(File.ReadAllBytes(path)));
             }
             return null;
         }
