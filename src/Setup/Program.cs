@@ -5,19 +5,12 @@ namespace PhoenixGuardian.Setup;
 
 internal static class Program
 {
-    /// <summary>
-    /// 1618 is the Windows exit code for another installation already in progress, so a maintenance
-    /// caller can tell it apart from a failure.
-    /// </summary>
-    private const int ownerMaintenanceConcurredExitCode = 1618;
-
     [STAThread]
     static int Main(string[] args)
     {
         var exeStem = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "");
         var ownerMaintenance = OwnerMaintenancePolicy.Parse(args, exeStem);
-        // 87 is the Windows invalid-parameter exit code.
-        if (ownerMaintenance == OwnerMaintenancePolicy.Mode.Invalid) return 87;
+        if (ownerMaintenance == OwnerMaintenancePolicy.Mode.Invalid) return OwnerMaintenancePolicy.InvalidArguments;
         var maintenance = ownerMaintenance==OwnerMaintenancePolicy.Mode.Maintenance;
         // --render-shots / --uninstall run from where they were started.
         bool maintenanceArg=args.Any(a=>a.Equals("--uninstall",StringComparison.OrdinalIgnoreCase)||
@@ -58,9 +51,9 @@ internal static class Program
         catch (Exception ex) when (maintenance)
         {
             LogService.Error("Setup: owner maintenance failed", ex);
-            // 1603 is the Windows generic install failure code. Maintenance failures return it
-            // without showing any UI.
-            return 1603;
+            // Maintenance failures return the Windows generic install failure code without showing
+            // any UI.
+            return OwnerMaintenancePolicy.Failed;
         }
         catch (Exception ex) when (shouldRelaunch)
         {
@@ -128,8 +121,9 @@ internal static class Program
                 MessageBox.Show(UiLang.T("نصب\u200cکننده همین حالا بازه. اول همون رو تموم کن."),
                     "Phoenix Guardian", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // A second non-maintenance instance reports success so that it does not look like a
-            // failed install.
-            return maintenance ? ownerMaintenanceConcurredExitCode : 0;
+            // failed install; a maintenance caller gets the Windows "another installation in
+            // progress" code, which it can tell apart from a failure.
+            return maintenance ? OwnerMaintenancePolicy.Busy : 0;
         }
         try
         {

@@ -21,8 +21,8 @@ internal sealed partial class SetupWindow : WinForms.Form
 {
     private const int WinW = 900, WinH = 556, TitleH = 44, RailW = 244, FooterH = 68;
     private const int ContentW = WinW - RailW; // 656
-    private const int BodyTop = 44;            // = ارتفاع هدر
-    private const int FooterTop = 488;
+    private const int BodyTop = TitleH;
+    private const int FooterTop = WinH - FooterH;
     private const int MarkMs = 380;
     private const float CheckInCircle = 0.52f;
     private const float CheckInBox = 0.62f;
@@ -32,15 +32,15 @@ internal sealed partial class SetupWindow : WinForms.Form
         TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter;
 
     private static readonly Color Hair = Color.FromArgb(23, 255, 255, 255);
-    private static readonly Color HairStrong = Color.FromArgb(41, 255, 255, 255);
-    private static readonly Color TextMid = Color.FromArgb(163, 163, 163);
-    private static readonly Color TextLow = Color.FromArgb(102, 102, 102);
+    private static readonly Color HairStrong = Theme.GcColors.HairlineStrong;
+    private static readonly Color TextMid = Theme.GcColors.TextMid;
+    private static readonly Color TextLow = Theme.GcColors.TextLow;
     private static readonly Rectangle BratelixOrbBounds = new(240, 12, 420, 420);
     private static readonly Color BratelixHighlight = Color.FromArgb(183, 154, 255);
 
     private readonly bool _uninstall;
     private readonly bool _maintenance;
-    private volatile int _maintenanceExitCode = 1602;
+    private volatile int _maintenanceExitCode = OwnerMaintenancePolicy.Cancelled;
     internal int MaintenanceExitCode => _maintenanceExitCode;
     private bool _launch = true;
     private readonly string[] _flow;
@@ -70,10 +70,10 @@ internal sealed partial class SetupWindow : WinForms.Form
     private Exception _installErr;
     private SetupTelemetry _setupTelemetry;
     private int _instIdx, _doneIdx;
-    private string _wv2Base;
-    private int _wv2Idx = -1;
+    private string _progressStatus;
+    private int _progressLogIdx = -1;
     private bool _showDownloadProgress;
-    private int _wv2Pct = -1;
+    private int _progressPct = -1;
 
     private readonly long[] _railAt;
     private long _doneAt;
@@ -1144,9 +1144,9 @@ internal sealed partial class SetupWindow : WinForms.Form
         _failed = false;
         _failMsg = null;
         _reportSaved = false;
-        _wv2Base = null;
-        _wv2Idx = -1;
-        _wv2Pct = -1;
+        _progressStatus = null;
+        _progressLogIdx = -1;
+        _progressPct = -1;
         _progress = 0;
         _targetProgress = 0f;
         _pctText = "0%";
@@ -1174,7 +1174,7 @@ internal sealed partial class SetupWindow : WinForms.Form
             {
                 // `_maintenanceExitCode` is written on the worker thread and read elsewhere, which
                 // is why the field is volatile.
-                if (_maintenance) _maintenanceExitCode = 1603;
+                if (_maintenance) _maintenanceExitCode = OwnerMaintenancePolicy.Failed;
                 // A runtime block that only needs a restart is not queued as a failure. Every
                 // other exception is.
                 if (ex is not DesktopRuntimeBlocked { Problem: DesktopRuntimeProblem.Restart })
@@ -1198,9 +1198,9 @@ internal sealed partial class SetupWindow : WinForms.Form
         {
             // Any plain log line ends the tracked status line. A later download fraction then
             // starts a new line instead of rewriting an older one.
-            _wv2Base = null;
-            _wv2Idx = -1;
-            _wv2Pct = -1;
+            _progressStatus = null;
+            _progressLogIdx = -1;
+            _progressPct = -1;
             _log.Add((s, ToneOf(s)));
         });
     }
@@ -1211,34 +1211,34 @@ internal sealed partial class SetupWindow : WinForms.Form
     {
         if (p.Overall is double overall)
             _targetProgress = Math.Max(_targetProgress, (float)(Math.Clamp(overall, 0d, 1d) * 100d));
-        // A new non-empty status becomes its own log line. `_wv2Idx` remembers that line so later
-        // download fractions rewrite it in place instead of appending.
-        if (!string.IsNullOrEmpty(p.Status) && p.Status != _wv2Base)
+        // A new non-empty status becomes its own log line. `_progressLogIdx` remembers that line so
+        // later download fractions rewrite it in place instead of appending.
+        if (!string.IsNullOrEmpty(p.Status) && p.Status != _progressStatus)
         {
-            _wv2Base = p.Status;
-            _wv2Pct = -1;
+            _progressStatus = p.Status;
+            _progressPct = -1;
             _showDownloadProgress = p.ShowDownloadProgress;
             _log.Add((p.Status, ToneOf(p.Status)));
-            _wv2Idx = _log.Count - 1;
+            _progressLogIdx = _log.Count - 1;
         }
         if (p.DownloadFraction is double fraction)
         {
-            _wv2Pct = (int)Math.Round(Math.Clamp(fraction, 0d, 1d) * 100d);
+            _progressPct = (int)Math.Round(Math.Clamp(fraction, 0d, 1d) * 100d);
             // A download fraction can arrive before any status line. In that case a placeholder
             // line is added so the percentage has a line to attach to.
-            if (_wv2Idx < 0)
+            if (_progressLogIdx < 0)
             {
-                _wv2Base = "در حال دانلود مرورگر داخلی ویندوز…";
-                _log.Add((_wv2Base, LogTone.Info));
-                _wv2Idx = _log.Count - 1;
+                _progressStatus = "در حال دانلود مرورگر داخلی ویندوز…";
+                _log.Add((_progressStatus, LogTone.Info));
+                _progressLogIdx = _log.Count - 1;
             }
         }
-        if (_wv2Idx >= 0 && _wv2Base != null)
+        if (_progressLogIdx >= 0 && _progressStatus != null)
         {
             // The percentage is shown only while it is between 0 and 99. At 100 the line reverts
             // to the bare status text.
-            var text = _wv2Pct >= 0 && _wv2Pct < 100 ? $"{_wv2Base} {_wv2Pct}%" : _wv2Base;
-            _log[_wv2Idx] = (text, ToneOf(_wv2Base));
+            var text = _progressPct >= 0 && _progressPct < 100 ? $"{_progressStatus} {_progressPct}%" : _progressStatus;
+            _log[_progressLogIdx] = (text, ToneOf(_progressStatus));
         }
         InvalidateContent();
     }
@@ -1616,7 +1616,7 @@ internal sealed partial class SetupWindow : WinForms.Form
     private void DrawRail(Graphics g)
     {
         var rail = new Rectangle(ContentW, BodyTop, RailW, WinH - BodyTop);
-        using (var b = new LinearGradientBrush(rail, Color.FromArgb(20, 16, 25), Color.FromArgb(11, 11, 14), 90f)) g.FillRectangle(b, rail);
+        using (var b = new LinearGradientBrush(rail, Color.FromArgb(20, 16, 25), Theme.GcColors.Base, 90f)) g.FillRectangle(b, rail);
         using (var pen = new Pen(Hair)) g.DrawLine(pen, ContentW, BodyTop, ContentW, WinH);
 
         int rightX = WinW - 22, leftX = ContentW + 22, y = BodyTop + 26;
@@ -1716,14 +1716,14 @@ internal sealed partial class SetupWindow : WinForms.Form
                 win._progress = 48;
                 win._pctText = "48%";
                 win._log.Clear();
-                string[] fedoraStatus =
+                string[] sampleStatus =
                 [
                     "آماده‌سازی نصب و بستن نسخه‌ای که بازه…",
                     "مرورگر داخلی ویندوز از قبل نصبه ✓",
                     "کپی فایل‌های برنامه…",
                     "راه‌اندازی سرویس کنترل شبکه…",
                 ];
-                foreach (var s in fedoraStatus) win._log.Add((s, ToneOf(s)));
+                foreach (var s in sampleStatus) win._log.Add((s, ToneOf(s)));
             }
             if (win.Kind == "done") win._installDone = true;
             win._scale = 1f;
@@ -1859,10 +1859,10 @@ internal sealed partial class SetupWindow : WinForms.Form
                 g.FillPath(brush, path);
         }
 
-        DrawAcceptRow(g, boxBottom + 14, _accepted, "شرایط رو می\u200Cپذیرم", out _acceptHit);
+        DrawCheckRow(g, boxBottom + 14, _accepted, "شرایط رو می\u200Cپذیرم", out _acceptHit);
     }
 
-    private void DrawAcceptRow(Graphics g, int y, bool on, string label, out Rectangle hit)
+    private void DrawCheckRow(Graphics g, int y, bool on, string label, out Rectangle hit)
     {
         const int size = 22;
         int boxX = InnerRight - size;
@@ -1991,7 +1991,7 @@ internal sealed partial class SetupWindow : WinForms.Form
         DrawL(g, known ? FmtSize(disk.Free) : "—", FL(14f), card.X + 18, card.Y + 55, lowSpace ? GcColors.Danger : GcColors.Text, 140);
 
         y = card.Bottom + 18;
-        DrawAcceptRow(g, y, _desktopIcon, "آیکون روی دسکتاپ بساز", out _desktopHit);
+        DrawCheckRow(g, y, _desktopIcon, "آیکون روی دسکتاپ بساز", out _desktopHit);
         y += 34;
         if (lowSpace)
             DrawWrap(g, "جای خالی این درایو کمتر از چیزیه که نصب لازم داره. یه مقدار جا باز کن یا درایو دیگه\u200Cای انتخاب کن.",
@@ -2044,7 +2044,7 @@ internal sealed partial class SetupWindow : WinForms.Form
         DrawWrap(g, "برنامه، سرویس کمکی و میان\u200Cبرها از سیستمت پاک می\u200Cشن. این کار برگشت\u200Cپذیر نیست.",
             FP(13.5f), new Rectangle(InnerRight - 460, y, 460, 50), TextMid);
         y += 58;
-        DrawAcceptRow(g, y, _keepData, "تنظیمات و پروفایل\u200Cهام بمونه", out _keepHit);
+        DrawCheckRow(g, y, _keepData, "تنظیمات و پروفایل\u200Cهام بمونه", out _keepHit);
         y += 32;
         DrawWrap(g, _keepData
                 ? "اگه دوباره نصبش کنی، همه\u200Cچی همون\u200Cجوری که بود برمی\u200Cگرده."
@@ -2115,19 +2115,19 @@ internal sealed partial class SetupWindow : WinForms.Form
         DrawR(g, title, FP(20f, GcWeight.ExtraBold), InnerRight, y, _failed ? GcColors.Danger : GcColors.Text, InnerW);
         y += 44;
 
-        bool indeterminate = !_failed && (_wv2Base == DesktopRuntimePrerequisite.Checking
-            || _wv2Base == DesktopRuntimePrerequisite.Verifying
-            || _wv2Base == DesktopRuntimePrerequisite.Installing);
+        bool indeterminate = !_failed && (_progressStatus == DesktopRuntimePrerequisite.Checking
+            || _progressStatus == DesktopRuntimePrerequisite.Verifying
+            || _progressStatus == DesktopRuntimePrerequisite.Installing);
         int pct = _progress;
         string pctText = _pctText;
         string status = _log.Count > 0 ? _log[^1].Text : "";
         // During a download the bar and percentage follow the download fraction instead of overall
         // progress.
-        if (!_failed && (_showDownloadProgress || _wv2Base == DesktopRuntimePrerequisite.Downloading) && _wv2Pct >= 0)
+        if (!_failed && (_showDownloadProgress || _progressStatus == DesktopRuntimePrerequisite.Downloading) && _progressPct >= 0)
         {
-            pct = _wv2Pct;
-            pctText = $"{_wv2Pct}%";
-            status = _wv2Base ?? status;
+            pct = _progressPct;
+            pctText = $"{_progressPct}%";
+            status = _progressStatus ?? status;
         }
 
         if (_failed)
