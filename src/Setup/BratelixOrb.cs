@@ -116,10 +116,10 @@ internal sealed class BratelixOrb : IDisposable {
 			for (int j = 0; j < _strip.Length - 2; j++) Raster(_strip[j], _strip[j + 1], _strip[j + 2], wave.Material);
 		}
 
-		var lock1 = _bitmap.LockBits(new Rectangle(0, 0, Size, Size), System.Drawing.Imaging.ImageLockMode.WriteOnly,
+		var bits = _bitmap.LockBits(new Rectangle(0, 0, Size, Size), System.Drawing.Imaging.ImageLockMode.WriteOnly,
 			System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-		try { Marshal.Copy(_pixels, 0, lock1.Scan0, _pixels.Length); }
-		finally { _bitmap.UnlockBits(lock1); }
+		try { Marshal.Copy(_pixels, 0, bits.Scan0, _pixels.Length); }
+		finally { _bitmap.UnlockBits(bits); }
 	}
 
 	private void Raster(Vertex a, Vertex b, Vertex c, int[] material) {
@@ -145,11 +145,11 @@ internal sealed class BratelixOrb : IDisposable {
 				if (beta < 0 || gamma < 0 || beta + gamma > 1) continue;
 				float u = a.U + (b.U - a.U) * beta + (c.U - a.U) * gamma;
 				float v = a.V + (b.V - a.V) * beta + (c.V - a.V) * gamma;
-				int index = material[(int)(Unit(u) * (Along - 1) + 0.5f) * Across +
+				int texel = material[(int)(Unit(u) * (Along - 1) + 0.5f) * Across +
 				                    (int)(Unit(v) * (Across - 1) + 0.5f)];
 				// Material alpha is scaled by orb coverage, so ribbons fade with the orb.
-				int opacity = (index >>> 24) * _mask[i] / 255;
-				_pixels[i] = Blend(_pixels[i], index, opacity);
+				int opacity = (texel >>> 24) * _mask[i] / 255;
+				_pixels[i] = Blend(_pixels[i], texel, opacity);
 			}
 		}
 	}
@@ -158,23 +158,23 @@ internal sealed class BratelixOrb : IDisposable {
 		var points = new PointSample[Samples];
 		for (int i = 0; i < points.Length; i++) {
 			float u = i / (float)(points.Length - 1);
-			var x = Bezier(lip, u);
+			var lp = Bezier(lip, u);
 			var hp = Bezier(hem, u);
-			points[i] = new PointSample(x.X, x.Y, hp.X, hp.Y, u, MathF.Sin(MathF.PI * u));
+			points[i] = new PointSample(lp.X, lp.Y, hp.X, hp.Y, u, MathF.Sin(MathF.PI * u));
 		}
 		var material = new int[Along * Across];
 		for (int streamline = 0; streamline < Along; streamline++) {
-			float sheep = streamline / (float)(Along - 1);
-			var p = Bezier(lip, sheep);
+			float u = streamline / (float)(Along - 1);
+			var p = Bezier(lip, u);
 			float visual = 1 - Smooth(0.02f, 1, MathF.Sqrt(Sq(p.X + 0.62f) + Sq(p.Y + 0.96f)) * 0.5f);
 			// The cubed cosine gives narrow bright silk bands along the ribbon, shifted per sheet.
-			float silk = MathF.Pow(0.5f + 0.5f * MathF.Cos(2 * MathF.PI * (0.83f * sheep + sheet * 0.23f)), 3);
-			float along = Smooth(0, 0.12f, sheep) * (1 - Smooth(0.88f, 1, sheep));
+			float silk = MathF.Pow(0.5f + 0.5f * MathF.Cos(2 * MathF.PI * (0.83f * u + sheet * 0.23f)), 3);
+			float along = Smooth(0, 0.12f, u) * (1 - Smooth(0.88f, 1, u));
 			for (int ribbon = 0; ribbon < Across; ribbon++) {
 				float across = ribbon / (float)(Across - 1);
 				float edge = Smooth(0, 0.034f, across) * (1 - Smooth(0.55f, 1, across));
 				float front = MathF.Exp(-Sq((across - 0.13f) * 8));
-				float ripple = MathF.Exp(-Sq((across - 0.58f - 0.075f * MathF.Sin(2 * MathF.PI * sheep + sheet * 0.23f)) * 9));
+				float ripple = MathF.Exp(-Sq((across - 0.58f - 0.075f * MathF.Sin(2 * MathF.PI * u + sheet * 0.23f)) * 9));
 				int colour = LerpRgb(0x341955, 0x9C5DD9, Unit(.24f + .34f * visual + .22f * silk + .10f * ripple));
 				colour = LerpRgb(colour, 0xF5E6FF, front * (0.10f + 0.30f * silk) * (0.62f + 0.38f * visual));
 				colour = LerpRgb(colour, 0xB880F0, ripple * (0.06f + 0.13f * silk));

@@ -64,7 +64,7 @@ internal sealed class InstallAssetPrerequisite : IDisposable
                              staging._files[index].LabelFa, staging._files[index].LabelEn)))
             {
                 staging.PrepareGroup(group, roots, DesktopRuntimePrerequisite.Text(
-                    group.Key.Item1, group.Key.Item2), progress);
+                    group.Key.LabelFa, group.Key.LabelEn), progress);
             }
             // Confirms the staging folder is still the one the lease opened after all groups
             // finish, before the object is handed back.

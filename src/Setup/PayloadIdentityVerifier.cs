@@ -28,14 +28,14 @@ public static class PayloadIdentityVerifier
         using var archive = new ZipArchive(payloadZip, ZipArchiveMode.Read, leaveOpen: true);
         var entries=new Dictionary<string,ZipArchiveEntry>(StringComparer.OrdinalIgnoreCase);
         foreach(var entry in archive.Entries){
-            string safe=entry.FullName.Replace('\\','/');
+            string path=entry.FullName.Replace('\\','/');
             // Backslashes are normalised first so that rooted, drive-qualified or dot-segment
             // names are caught in either separator style.
-            if(safe.StartsWith('/')||safe.Contains(':')||safe.Split('/').Any(p=>p=="."||p==".."))
+            if(path.StartsWith('/')||path.Contains(':')||path.Split('/').Any(p=>p=="."||p==".."))
                 throw new InvalidDataException("Unsafe or duplicate payload path.");
             // Keys compare case-insensitively, so two entries differing only in case or separator
             // count as duplicates and fail rather than one shadowing the other.
-            if(!entries.TryAdd(safe,entry))throw new InvalidDataException("Unsafe or duplicate payload path.");
+            if(!entries.TryAdd(path,entry))throw new InvalidDataException("Unsafe or duplicate payload path.");
         }
         // Every packaged runtime must name the same edition; both assemblies
         // are verified before the caller replaces the target.

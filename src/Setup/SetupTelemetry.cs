@@ -301,14 +301,11 @@ internal readonly record struct SetupFailure(
         SetupTelemetryDetail detail = Detail;
         if (detail.Win32 is { } win32) result += FormattableString.Invariant(
             $" win32={win32}");
-        detail = Detail;
         // Printed as eight hex digits, e.g. 2147942405 becomes hresult=0x80070005.
         if (detail.HResult is { } hResult) result += FormattableString.Invariant(
             $" hresult=0x{hResult:X8}");
-        detail = Detail;
         if (detail.Socket is { } socket) result += FormattableString.Invariant(
             $" socket={socket}");
-        detail = Detail;
         if (detail.Http is { } http) result += FormattableString.Invariant(
             $" http={http}");
         return result;

@@ -55,12 +55,12 @@ public static class StorePayloadIdentityVerifier
                 if (constructor.Parent.Kind != HandleKind.TypeReference) continue;
                 var type = metadata.GetTypeReference((TypeReferenceHandle)constructor.Parent);
                 if (metadata.GetString(type.Namespace) != "System.Reflection" || metadata.GetString(type.Name) != "AssemblyMetadataAttribute") continue;
-                var reader2 = metadata.GetBlobReader(attribute.Value);
+                var blob = metadata.GetBlobReader(attribute.Value);
                 // A custom attribute blob always begins with the prolog 0x0001; anything else
                 // means the blob is malformed.
-                if (reader2.ReadUInt16() != 1) throw new InvalidDataException("Invalid store assembly metadata.");
-                var key = reader2.ReadSerializedString();
-                var value = reader2.ReadSerializedString();
+                if (blob.ReadUInt16() != 1) throw new InvalidDataException("Invalid store assembly metadata.");
+                var key = blob.ReadSerializedString();
+                var value = blob.ReadSerializedString();
                 if (key == "GuardianEdition") editions.Add(value);
                 if (key == "GuardianReleaseVersion") releases.Add(value);
                 if (key == "GuardianStoreEdition") stores.Add(value);
@@ -113,8 +113,8 @@ public static class StorePayloadIdentityVerifier
             nested.Position = 0;
             // The nested package is parsed only after its decompressed size is capped at 64 MiB,
             // because a declared entry Length can disagree with what the stream actually yields.
-            using var packageBytes = new ZipArchive(nested, ZipArchiveMode.Read);
-            var manifests = packageBytes.Entries.Where(e => e.FullName.Equals("AppxManifest.xml", StringComparison.OrdinalIgnoreCase)).ToArray();
+            using var package = new ZipArchive(nested, ZipArchiveMode.Read);
+            var manifests = package.Entries.Where(e => e.FullName.Equals("AppxManifest.xml", StringComparison.OrdinalIgnoreCase)).ToArray();
             // Exactly one root-level manifest of up to 64 KiB is required; a missing or duplicated
             // manifest is treated as unreviewed.
             if (manifests.Length != 1 || manifests[0].Length <= 0 || manifests[0].Length > 64L * 1024) throw Unreviewed();

@@ -49,8 +49,8 @@ internal static class VpnCompanionPayloadVerifier
         // The payload is capped at 8192 entries and 1 GiB of declared size in total.
         Dictionary<string, ZipArchiveEntry> files = Index(payload, 8192, 1_073_741_824L);
         // The parent assembly version is handed to the receipt parser.
-        Version production = Managed(Read(Find(files, "PhoenixGuardian.dll"), 128 * 1024 * 1024), "PhoenixGuardian");
-        PingVpnProtectedInstallerReceipt.Metadata receipt = PingVpnProtectedInstallerReceipt.ParseMetadata(Read(Find(files, "PingPlatform/companion-install.json"), 16 * 1024), production);
+        Version parentVersion = Managed(Read(Find(files, "PhoenixGuardian.dll"), 128 * 1024 * 1024), "PhoenixGuardian");
+        PingVpnProtectedInstallerReceipt.Metadata receipt = PingVpnProtectedInstallerReceipt.ParseMetadata(Read(Find(files, "PingPlatform/companion-install.json"), 16 * 1024), parentVersion);
         // A matching count plus a lookup of every expected key means the receipt holds exactly
         // these roles at these paths.
         if (receipt.MsixRelativePath != MsixPath || receipt.Roles.Count != Roles.Count) throw Invalid();

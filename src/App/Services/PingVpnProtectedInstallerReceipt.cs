@@ -86,9 +86,9 @@ internal sealed class PingVpnProtectedInstallerReceipt : IDisposable
             // The parent assembly's name must match, and its version becomes the only
             // package_version the receipt may carry.
             var parent = lease.ReadAssembly("PhoenixGuardian.dll");
-            if (parent.Item1 != "PhoenixGuardian") throw Invalid();
+            if (parent.Name != "PhoenixGuardian") throw Invalid();
             stage = ReadinessStage.ReceiptMetadata;
-            var metadata = ParseMetadata(lease.ReadFile(RelativeReceiptPath, 16_384), parent.Item2);
+            var metadata = ParseMetadata(lease.ReadFile(RelativeReceiptPath, 16_384), parent.Version);
             void RequireImage(string name, string fixedPath)
             {
                 // The receipt must name this role at this exact fixed path. A receipt pointing the

@@ -107,10 +107,10 @@ public static class ServerRouteService
     {
         // A trailing dot is dropped, so "a.example." and "a.example" share one key. A null or
         // empty host stays empty, and a name IdnMapping rejects is kept as given.
-        var unit = (host ?? string.Empty).TrimEnd('.');
-        if (unit.Length == 0) return unit;
-        try { return Idn.GetAscii(unit); }
-        catch { return unit; }
+        var key = (host ?? string.Empty).TrimEnd('.');
+        if (key.Length == 0) return key;
+        try { return Idn.GetAscii(key); }
+        catch { return key; }
     }
 
     // Resume the last chosen route on the first call of a session, so the app
@@ -123,12 +123,12 @@ public static class ServerRouteService
         lock (RouteFileGate)
         {
             if (_loaded) return;
-            foreach (var (unit, route) in LoadSaved())
+            foreach (var (host, route) in LoadSaved())
             {
                 // Saved routes only seed the table, and a later search result overwrites them.
-                Routes[unit] = route;
+                Routes[host] = route;
                 LogService.Info(
-                    $"Route: starting on the saved route '{Describe(route)}' for {unit}");
+                    $"Route: starting on the saved route '{Describe(route)}' for {host}");
             }
             _loaded = true;
         }
@@ -578,12 +578,12 @@ public static class ServerRouteService
                 }
                 // The split is at the first '=', so the host part cannot contain '=' but the route
                 // part may.
-                var unit = NormalizeKey(trimmed[..separator].Trim());
+                var host = NormalizeKey(trimmed[..separator].Trim());
                 var route = trimmed[(separator + 1)..].Trim();
                 // Lines with an empty host or an invalid route are skipped, and a later line for
                 // the same host replaces an earlier one.
-                if (unit.Length > 0 && IsValidRoute(route))
-                    routes.Add(new(unit, route));
+                if (host.Length > 0 && IsValidRoute(route))
+                    routes.Add(new(host, route));
             }
         }
         catch
