@@ -5,7 +5,7 @@ namespace PhoenixGuardian.App;
 
 public static class BuildConfig
 {
-    private const string Fallback = "https://bot.vendor.example/Phoenix%20Main/agent_api.php";
+    private const string AgentFallback = "https://bot.vendor.example/Phoenix%20Main/agent_api.php";
     private const string AccountFallback = "https://vendor.example/agent/api";
     private const string AgentAltFallback = "";
     private const string AccountAltFallback = "";
@@ -49,7 +49,7 @@ public static class BuildConfig
     /// <summary>
     /// A release identity endpoint overrides both assembly metadata and the built-in fallback.
     /// </summary>
-    public static string DefaultAgentApiUrl { get; } = ReleaseIdentity.Current.AgentEndpoint ?? ResolveDefault("AgentApiUrl", Fallback);
+    public static string DefaultAgentApiUrl { get; } = ReleaseIdentity.Current.AgentEndpoint ?? ResolveDefault("AgentApiUrl", AgentFallback);
     public static string DefaultAccountApiUrl { get; } = ReleaseIdentity.Current.AccountEndpoint ?? ResolveDefault("AccountApiUrl", AccountFallback);
     /// <summary>
     /// Regional releases get no alternates, so the list holds only the primary.

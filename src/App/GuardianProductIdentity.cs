@@ -156,8 +156,8 @@ namespace PhoenixGuardian.App
                 throw new InvalidOperationException("Unsupported build edition.");
             // This validates the store id and rejects a store id paired with any edition but iran.
             // A null store id becomes an empty string.
-            var store = InstallationIdentity.Create(edition, storeId);
-            return new ReleaseIdentity(edition, publicKey ?? "", store.StoreId, storePublicKey ?? "");
+            var installation = InstallationIdentity.Create(edition, storeId);
+            return new ReleaseIdentity(edition, publicKey ?? "", installation.StoreId, storePublicKey ?? "");
         }
 
         internal static ReleaseIdentity FromAssembly(Assembly assembly)

@@ -3,7 +3,7 @@ using PhoenixGuardian.App.Services;
 
 namespace PhoenixGuardian.Setup;
 
-/// <summary>Chooses whether setup installs into the profile or another ready drive.</summary>
+/// <summary>Chooses whether setup installs on the default drive or another ready drive.</summary>
 internal static class InstallTargetValidation
 {
     // Folders carrying any of these attributes are not accepted as install
@@ -20,8 +20,8 @@ internal static class InstallTargetValidation
     {
         // The previous target's drive root is tried first, then the default target's root, then
         // every other usable root in case-insensitive order.
-        string? system = Path.GetPathRoot(previousTarget);
-        string? profile = Path.GetPathRoot(defaultTarget);
+        string? previousRoot = Path.GetPathRoot(previousTarget);
+        string? defaultRoot = Path.GetPathRoot(defaultTarget);
         // Only ready, fixed NTFS volumes with enough free space are suggested.
         HashSet<string> usable = (volumes ?? SetupRelaunch.Volumes())
             .Where(v => v.Ready && v.Type == DriveType.Fixed && v.Format == "NTFS" && v.FreeBytes >= requiredBytes)
@@ -32,26 +32,26 @@ internal static class InstallTargetValidation
         isAvailable ??= target => InspectNewTarget(target) != NewTarget.Blocked;
         // A usable previous-target drive that yields no candidate falls through to the default
         // drive and then the remaining roots.
-        if (system != null && usable.Contains(system))
-            if (SuggestedParent(system) is { } preferred)
+        if (previousRoot != null && usable.Contains(previousRoot))
+            if (SuggestUnder(previousRoot) is { } preferred)
                 return preferred;
-        if (profile != null && usable.Contains(profile))
+        if (defaultRoot != null && usable.Contains(defaultRoot))
         {
             string? defaultParent = Path.GetDirectoryName(defaultTarget);
-            if (defaultParent != null && SuggestedParent(defaultParent) is { } profileCandidate)
-                return profileCandidate;
+            if (defaultParent != null && SuggestUnder(defaultParent) is { } defaultCandidate)
+                return defaultCandidate;
         }
         // The previous target's root is skipped here because it was already tried above.
         foreach (string path in usable.OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
         {
-            if (string.Equals(path, system, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(path, previousRoot, StringComparison.OrdinalIgnoreCase))
                 continue;
-            if (SuggestedParent(path) is { } candidate)
+            if (SuggestUnder(path) is { } candidate)
                 return candidate;
         }
         return null;
 
-        string? SuggestedParent(string parent)
+        string? SuggestUnder(string parent)
         {
             string baseName = Path.Combine(parent, Path.GetFileName(defaultTarget));
             // At most 16 names are tried per parent, e.g. "App", "App-2" through "App-16"; if all

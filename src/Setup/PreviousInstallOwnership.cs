@@ -103,8 +103,8 @@ internal static class PreviousInstallOwnership
             }else if(requireMarker) return false;
             // New releases carry a signed all-file manifest. Older files remain
             // updateable when both executables verify against a trusted publisher.
-            if(requireSignedManifest || !InstallTargetValidation.IsVacant(Path.Combine(directory,"install-integrity.v1")) ||
-                !InstallTargetValidation.IsVacant(Path.Combine(directory,"install-integrity.v1.sig")))
+            if(requireSignedManifest || !InstallTargetValidation.IsVacant(Path.Combine(directory,InstalledReleaseIntegrity.Manifest)) ||
+                !InstallTargetValidation.IsVacant(Path.Combine(directory,InstalledReleaseIntegrity.Signature)))
                 return InstalledReleaseIntegrity.VerifyPreviousInstallation(files);
 
             // The running Setup's own signing thumbprint is added to any caller pins, so a legacy

@@ -18,9 +18,8 @@ internal static class UpdateFileSafety
   // A current directory inside the install would block the move, so it is moved to the parent
   // first.
   if(IsWithin(install,Directory.GetCurrentDirectory())){string? p=Path.GetDirectoryName(install);if(string.IsNullOrEmpty(p))throw new IOException("Cannot detach working directory from install root");Directory.SetCurrentDirectory(p);}
-  string root=install.TrimEnd('\\','/');
   // The random suffix keeps repeated move-asides from colliding with an earlier ".old-" folder.
-  string target=root+".old-"+Guid.NewGuid().ToString("N");
+  string target=install+".old-"+Guid.NewGuid().ToString("N");
   for(int i=0;;i++){
    try{Directory.Move(install,target);return target;}
    catch(IOException) when(i+1<attempts){pause?.Invoke();}
@@ -53,7 +52,7 @@ internal static class UpdateFileSafety
   if(string.IsNullOrEmpty(backup)||!Directory.Exists(backup))throw new IOException("Full backup missing");
   // The current install is moved aside before the backup takes its place; the caller gets the
   // moved-aside path, or null if no install existed.
-  string? locked=MoveAsideRequired(install);Directory.Move(backup,install);return locked;
+  string? movedAside=MoveAsideRequired(install);Directory.Move(backup,install);return movedAside;
  }
  internal static void ApplyDelta(string install,string staging,string backup,IList<string> copies,IList<string> deletes,Action<string,string>? copy=null)
  {

@@ -104,9 +104,9 @@ internal static class HelperServiceDiag
         }
         // Unquoted: cut at the first ".exe" (the only image shape this suite
         // ships) — never blindly at the first space.
-        var x = p.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        var exe = p.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
         // The four extra characters keep ".exe" itself; "C:\A\h.exe -run" becomes "C:\A\h.exe".
-        return x > 0 ? p.Substring(0, x + 4) : p;
+        return exe > 0 ? p.Substring(0, exe + 4) : p;
     }
 
     /// <summary>Reads WIN32_EXIT_CODE from <c>sc.exe query</c> output. Plain

@@ -20,7 +20,7 @@ namespace PhoenixGuardian.App.Forms.Theme
         private static bool _initialized;
         private static readonly object _gate = new();
         private static readonly List<System.Drawing.Text.PrivateFontCollection> _collections = [];
-        private static readonly List<IntPtr> _memoryFontHandles = [];
+        private static readonly List<IntPtr> _memoryFontBuffers = [];
         private static readonly List<LoadedFace> _faces = [];
 
         private static readonly Dictionary<GcWeight, FontSpec> _persian = new();
@@ -226,7 +226,7 @@ namespace PhoenixGuardian.App.Forms.Theme
                     // The unmanaged buffer is kept in this list and never freed. AddMemoryFont and
                     // the GDI memory registration read from it for as long as the fonts are in
                     // use.
-                    _memoryFontHandles.Add(fontPtr);
+                    _memoryFontBuffers.Add(fontPtr);
 
                     // One collection per resource.
                     var pfc = new System.Drawing.Text.PrivateFontCollection();
@@ -333,13 +333,13 @@ namespace PhoenixGuardian.App.Forms.Theme
                 // The first loaded face wins. Files on disk are loaded in name order before
                 // embedded resources, so a loose file can take a role ahead of an embedded copy
                 // with the same family name.
-                FontFamily? filed = _faces.FirstOrDefault(x =>
+                FontFamily? named = _faces.FirstOrDefault(x =>
                     x.Family.Name.Replace(" ", "").StartsWith(brandPrefix, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(TrailingWeightWord(x.Family.Name), suffix, StringComparison.OrdinalIgnoreCase)).Family;
 
-                if (filed is { } && filed.IsStyleAvailable(FontStyle.Regular))
+                if (named is { } && named.IsStyleAvailable(FontStyle.Regular))
                 {
-                    target[weight] = new FontSpec(filed, FontStyle.Regular);
+                    target[weight] = new FontSpec(named, FontStyle.Regular);
                     continue;
                 }
 
