@@ -1,6 +1,5 @@
 using System.Reflection;
 using PhoenixGuardian.App.Services;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace PhoenixGuardian.App;

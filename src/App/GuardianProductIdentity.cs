@@ -5,7 +5,6 @@ namespace PhoenixGuardian.App
     using System.Linq;
     using System.Net.Mail;
     using System.Reflection;
-    using System.Runtime.CompilerServices;
     using System.Security.Cryptography;
     using System.Text;
     using System.Text.Json;

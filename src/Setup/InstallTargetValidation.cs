@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using PhoenixGuardian.App.Services;
 
 namespace PhoenixGuardian.Setup;

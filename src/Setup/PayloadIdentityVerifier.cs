@@ -1,7 +1,5 @@
 using System.Reflection.Metadata;
-using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
-using System.Security.Cryptography;
 using System.IO.Compression;
 
 namespace PhoenixGuardian.Setup;

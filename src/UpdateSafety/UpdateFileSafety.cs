@@ -1,4 +1,3 @@
-using System.Security.AccessControl;
 namespace PhoenixGuardian.UpdateSafety;
 internal static class UpdateFileSafety
 {

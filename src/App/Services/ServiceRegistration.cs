@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using Microsoft.Win32;
 
 namespace PhoenixGuardian.App.Services;
 

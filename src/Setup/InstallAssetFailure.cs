@@ -1,8 +1,3 @@
-using PhoenixGuardian.App.Models;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Authentication;
-
 namespace PhoenixGuardian.Setup
 {
     internal enum InstallAssetProblem
