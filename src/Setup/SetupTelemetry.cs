@@ -62,8 +62,7 @@ internal sealed partial class SetupTelemetry
     {
         // A code the helper diagnostics classify as None counts as success; any other code is
         // reported as a service_start failure instead.
-        SetupFailure? issue = SetupFailure.FromService(serviceCode);
-        if (issue is { } failure)
+        if (SetupFailure.FromService(serviceCode) is { } failure)
         {
             QueueFailure(failure);
             return;
